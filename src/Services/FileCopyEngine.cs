@@ -1,4 +1,3 @@
-using cynotia.FileCopy.Infrastructure;
 using cynotia.FileCopy.Models;
 
 namespace cynotia.FileCopy.Services;

@@ -362,8 +362,8 @@ public class RobustFileCopier
                     Directory.CreateDirectory(dir);
                 }
 
-                // Copy the file (records its own result)
-                await CopyFileRobustAsync(syncFile.SourcePath, syncFile.DestinationPath, ct);
+                // Copy the file (records its own result); the analysis already chose to replace it
+                await CopyFileRobustAsync(syncFile.SourcePath, syncFile.DestinationPath, ct, overwrite: true);
                 return;
             }
         }
@@ -653,7 +653,7 @@ public class RobustFileCopier
         }
     }
 
-    private async Task CopyFileRobustAsync(string source, string destination, CancellationToken ct)
+    private async Task CopyFileRobustAsync(string source, string destination, CancellationToken ct, bool overwrite = false)
     {
         var fileInfo = new FileInfo(source);
         var result = new FileResult
@@ -689,7 +689,7 @@ public class RobustFileCopier
             }
 
             // Check if should copy
-            if (File.Exists(destination))
+            if (!overwrite && File.Exists(destination))
             {
                 if (!_settings.OverwriteExisting)
                 {

@@ -1851,7 +1851,7 @@ namespace cynotia.FileCopy.ViewModels
             // log above covers everything since the last clear. Statuses outside the four bins
             // below are counted only in the total.
             lines.Add($"Dateien gesamt: {FileResults.Count}");
-            lines.Add($"Erfolgreich: {FileResults.Count(f => f.Status == FileResultStatus.Copied || f.Status == FileResultStatus.Verified)}");
+            lines.Add($"Erfolgreich: {FileResults.Count(f => f.Status == FileResultStatus.Success || f.Status == FileResultStatus.Verified)}");
             lines.Add($"Fehlgeschlagen: {FileResults.Count(f => f.Status == FileResultStatus.Failed || f.Status == FileResultStatus.VerificationFailed)}");
             lines.Add($"Übersprungen: {FileResults.Count(f => f.Status == FileResultStatus.Skipped)}");
             lines.Add($"Beschädigt: {FileResults.Count(f => f.Status == FileResultStatus.PartialSuccess)}");
