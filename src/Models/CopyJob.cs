@@ -7,9 +7,12 @@ namespace cynotia.FileCopy.Models;
 public partial class CopyJob : ObservableObject
 {
     [ObservableProperty] private Guid _id  = Guid.NewGuid();
+    [NotifyPropertyChangedFor(nameof(DisplayName))]
     [ObservableProperty] private string _name = string.Empty;
+    [NotifyPropertyChangedFor(nameof(DisplayName))]
     [ObservableProperty] private string _sourcePath = string.Empty;
     [ObservableProperty] private string _destinationPath = string.Empty;
+    [NotifyPropertyChangedFor(nameof(ModeText))]
     [ObservableProperty] private JobMode _mode;
     [ObservableProperty] private JobStatus _status;
 
@@ -17,11 +20,14 @@ public partial class CopyJob : ObservableObject
     [ObservableProperty] private string _statusText = "Wartend";
 
     [ObservableProperty] private bool _isSelected;
+    [NotifyPropertyChangedFor(nameof(ScheduleText))]
     [ObservableProperty] private bool _isScheduled;
     /// <summary>
     /// Defaults to one hour after the object is created, in local time.
     /// </summary>
+    [NotifyPropertyChangedFor(nameof(ScheduleText))]
     [ObservableProperty] private DateTime _scheduledTime = DateTime.Now.AddHours(1);
+    [NotifyPropertyChangedFor(nameof(ScheduleText))]
     [ObservableProperty] private ScheduleRepeat _repeatMode;
 
     [ObservableProperty] private long _totalFiles;
