@@ -600,6 +600,16 @@ namespace cynotia.FileCopy.ViewModels
             // comes from ExplorerIntegration.IsInstalled rather than from the saved settings.
             LoadSettingsToProperties();
 
+            // Favourites and history are kept in the settings; the lists show the saved entries.
+            foreach (var favorite in _appSettings.FavoritePaths)
+            {
+                (favorite.IsSource ? FavoriteSourcePaths : FavoriteDestPaths).Add(favorite);
+            }
+            foreach (var entry in _appSettings.JobHistory)
+            {
+                JobHistory.Add(entry);
+            }
+
             // Load saved jobs
             var savedJobs = JobStorage.LoadJobs();
             foreach (var job in savedJobs)
@@ -804,18 +814,23 @@ namespace cynotia.FileCopy.ViewModels
                         // Handle repeat
                         if (job.RepeatMode != ScheduleRepeat.None)
                         {
-                            // The next time is one step after the previous scheduled time, not
+                            // The next time steps on from the previous scheduled time until it lies
                             // after now. Example: a daily 09:00 job that was last due three days
-                            // ago moves to two days ago, so it runs again on the next tick until
-                            // the time catches up. AddMonths clamps the day, so the 31st becomes
-                            // the 28th or 29th in February and stays on that day afterwards.
-                            job.ScheduledTime = job.RepeatMode switch
+                            // ago runs once and moves to tomorrow 09:00. AddMonths clamps the day,
+                            // so the 31st becomes the 28th or 29th in February and stays on that
+                            // day afterwards. An unknown repeat mode gets no next time.
+                            var next = job.ScheduledTime;
+                            do
                             {
-                                ScheduleRepeat.Daily => job.ScheduledTime.AddDays(1),
-                                ScheduleRepeat.Weekly => job.ScheduledTime.AddDays(7),
-                                ScheduleRepeat.Monthly => job.ScheduledTime.AddMonths(1),
-                                _ => job.ScheduledTime
-                            };
+                                next = job.RepeatMode switch
+                                {
+                                    ScheduleRepeat.Daily => next.AddDays(1),
+                                    ScheduleRepeat.Weekly => next.AddDays(7),
+                                    ScheduleRepeat.Monthly => next.AddMonths(1),
+                                    _ => DateTime.MaxValue
+                                };
+                            } while (next <= DateTime.Now);
+                            job.ScheduledTime = next;
                             // The job is set back to Pending whatever the outcome, including
                             // Cancelled and Failed, so the repeat keeps running.
                             job.Status = JobStatus.Pending;
@@ -1205,13 +1220,20 @@ namespace cynotia.FileCopy.ViewModels
                 return;
             }
 
-            // Only the source has to exist here. The destination is left to the copier.
-            if (!Directory.Exists(job.SourcePath))
+            // Only the source has to exist here, after a reconnect try for a network path. The
+            // destination is left to the copier once an unreachable network destination has had
+            // its reconnect try.
+            if (!Directory.Exists(job.SourcePath) && (!TryReconnectNetwork(job.SourcePath) || !Directory.Exists(job.SourcePath)))
             {
                 MessageBox.Show(
                     "Quellpfad existiert nicht:\n" + job.SourcePath,
                     "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
+            }
+
+            if (!NetworkReconnect.IsPathAccessible(job.DestinationPath))
+            {
+                TryReconnectNetwork(job.DestinationPath);
             }
 
             // Update job status
