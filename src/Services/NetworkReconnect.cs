@@ -153,12 +153,12 @@ public static class NetworkReconnect
                 lpRemoteName = uncPath
             };
 
-            // CONNECT_UPDATE_PROFILE makes the mapping persistent in the user profile. Empty
-            // strings rather than null are passed for missing credentials.
+            // CONNECT_UPDATE_PROFILE makes the mapping persistent in the user profile. Missing
+            // credentials stay null, so the current user's login is used.
             int result2 = WNetAddConnection2(
                 ref netResource,
-                password ?? string.Empty,
-                username ?? string.Empty,
+                password,
+                username,
                 CONNECT_UPDATE_PROFILE);
 
             if (result2 == 0)

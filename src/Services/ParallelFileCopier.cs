@@ -99,9 +99,10 @@ public class ParallelFileCopier
                     Interlocked.Increment(ref _copiedFiles);
                     FileCompleted?.Invoke(file.FullPath);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // A failed file is counted and reported but does not stop the other files.
+                    // Cancellation is no file error and ends ForEachAsync.
                     Interlocked.Increment(ref _failedFiles);
                     _errors.Add($"{file.FullPath}: {ex.Message}");
                     FileFailed?.Invoke(file.FullPath, ex.Message);
@@ -139,7 +140,7 @@ public class ParallelFileCopier
         await using var sourceStream = new FileStream(
             source, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize, options);
         // FileMode.Create overwrites an existing destination file. FileShare.None locks it until
-        // the copy finishes.
+        // the write loop ends.
         await using var destStream = new FileStream(
             dest, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, options);
 
@@ -173,6 +174,9 @@ public class ParallelFileCopier
 
             ReportProgress();
         }
+
+        // The destination is closed before its dates are set and before it is read again.
+        await destStream.DisposeAsync();
 
         // Attribute kopieren
         if (_settings.CopyAttributes)
@@ -234,7 +238,8 @@ public class ParallelFileCopier
     private List<FileEntry> CollectFiles(string path)
     {
         var files = new List<FileEntry>();
-        var option = _settings.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+        // Folders that cannot be read are skipped; hidden and system files are listed.
+        var option = new EnumerationOptions { RecurseSubdirectories = _settings.IncludeSubfolders, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
         foreach (var file in Directory.EnumerateFiles(path, "*", option))
         {

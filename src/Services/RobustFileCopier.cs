@@ -74,7 +74,7 @@ public class RobustFileCopier
 
             if (_settings.VerifyWithHash)
             {
-                Log($"Verifiziert: {Statistics.CopiedFiles - Statistics.DamagedFiles - Statistics.FailedFiles}");
+                Log($"Verifiziert: {FileResults.Count(r => r.Status == FileResultStatus.Verified)}");
             }
 
             if (_settings.AutoSaveLog && !_settings.DryRun)
@@ -251,7 +251,8 @@ public class RobustFileCopier
 
         await Task.Run(() =>
         {
-            var searchOption = _settings.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            // Folders that cannot be read are skipped; hidden and system files are listed.
+            var searchOption = new EnumerationOptions { RecurseSubdirectories = _settings.IncludeSubfolders, IgnoreInaccessible = true, AttributesToSkip = 0 };
 
             foreach (var sourceFile in Directory.EnumerateFiles(source, "*", searchOption))
             {
@@ -341,6 +342,7 @@ public class RobustFileCopier
             DestinationPath = syncFile.DestinationPath,
             FileSize = syncFile.Size
         };
+        var failedBefore = Statistics.FailedFiles;
 
         try
         {
@@ -367,12 +369,16 @@ public class RobustFileCopier
                 return;
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             result.Status = FileResultStatus.Failed;
             result.ErrorMessage = ex.Message;
-            Statistics.FailedFiles++;
-            Statistics.FailedBytes += syncFile.Size;
+            // A failure that CopyFileRobustAsync rethrows is already counted there.
+            if (Statistics.FailedFiles == failedBefore)
+            {
+                Statistics.FailedFiles++;
+                Statistics.FailedBytes += syncFile.Size;
+            }
             Log($"Fehler: {syncFile.SourcePath} - {ex.Message}", LogLevel.Error);
         }
 
@@ -548,8 +554,9 @@ public class RobustFileCopier
             Directory.CreateDirectory(destination);
         }
 
-        // Copy files
-        var files = Directory.EnumerateFiles(source).ToList();
+        // Copy files; a folder that cannot be read is skipped, hidden and system files are copied
+        var readable = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 };
+        var files = Directory.EnumerateFiles(source, "*", readable).ToList();
 
         if (_settings.ParallelFileCount > 1 && files.Count > 1)
         {
@@ -633,7 +640,7 @@ public class RobustFileCopier
         // Copy subdirectories
         if (_settings.IncludeSubfolders)
         {
-            foreach (var sourceDir in Directory.EnumerateDirectories(source))
+            foreach (var sourceDir in Directory.EnumerateDirectories(source, "*", readable))
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -966,7 +973,10 @@ public class RobustFileCopier
                 catch (IOException)
                 {
                     totalErrors++;
-                    Statistics.ReadErrors++;
+                    lock (_statsLock)
+                    {
+                        Statistics.ReadErrors++;
+                    }
 
                     if (retry < maxRetries - 1)
                     {
@@ -989,7 +999,8 @@ public class RobustFileCopier
                 bytesLost += bytesToRead;
             }
 
-            position += bytesToRead;
+            // A short read moves on by the bytes read; the rest of the block is read next.
+            position += success ? bytesRead : bytesToRead;
 
             await bandwidthLimiter.ThrottleAsync(bytesToRead, ct);
 

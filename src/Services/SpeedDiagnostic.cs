@@ -132,8 +132,8 @@ public class SpeedDiagnostic
                     result.DestDriveType = drive.DriveType.ToString();
                     result.DestFreeSpaceGB = drive.AvailableFreeSpace / (1024.0 * 1024 * 1024);
 
-                    // 0 GB also triggers this, so when the destination was not readable,
-                    // GenerateRecommendations still adds the free-space advice.
+                    // Only a ready drive's free space is judged; an unreadable or UNC
+                    // destination keeps DestDriveType "Unknown" and gets no free-space advice.
                     if (result.DestFreeSpaceGB < 10)
                     {
                         result.Issues.Add(new DiagnosticIssue
@@ -166,9 +166,9 @@ public class SpeedDiagnostic
         {
             if (Directory.Exists(source))
             {
-                // Scans the whole tree up front. An access error anywhere aborts the scan and
-                // leaves every file statistic at 0.
-                var files = Directory.GetFiles(source, "*", SearchOption.AllDirectories);
+                // Scans the whole tree up front. Folders that cannot be read are skipped, hidden and
+                // system files are counted.
+                var files = Directory.GetFiles(source, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
                 result.TotalFileCount = files.Length;
 
                 // Files that cannot be read and zero-byte files are both dropped, so the
@@ -217,7 +217,7 @@ public class SpeedDiagnostic
         try
         {
             // Check CPU usage
-            var cpuCounter = new System.Diagnostics.PerformanceCounter("Processor", "% Processor Time", "_Total");
+            using var cpuCounter = new System.Diagnostics.PerformanceCounter("Processor", "% Processor Time", "_Total");
             // The first NextValue of a rate counter returns 0, so a second sample taken 100 ms
             // later supplies the real reading.
             cpuCounter.NextValue();
@@ -242,10 +242,15 @@ public class SpeedDiagnostic
             // Matching is a case-insensitive substring test on process names, and only the first
             // hit is reported.
             var avProcesses = new[] { "MsMpEng", "avp", "avgnt", "avguard", "Norton", "McShield" };
-            var detectedAv = System.Diagnostics.Process.GetProcesses()
+            var processes = System.Diagnostics.Process.GetProcesses();
+            var detectedAv = processes
                 .Where(p => avProcesses.Any(av => p.ProcessName.Contains(av, StringComparison.OrdinalIgnoreCase)))
                 .Select(p => p.ProcessName)
                 .FirstOrDefault();
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
 
             if (detectedAv != null)
             {
@@ -266,8 +271,8 @@ public class SpeedDiagnostic
         // Calculate efficiency
         if (result.TheoreticalMaxMBps > 0)
         {
-            // Stays 0 with no network maximum, so the network branch below and the fallback below
-            // both see an efficiency of 0.
+            // Stays 0 with no network maximum, so the network branch below sees an efficiency
+            // of 0.
             result.EfficiencyPercent = (result.CurrentSpeedMBps / result.TheoreticalMaxMBps) * 100;
         }
 
@@ -297,16 +302,16 @@ public class SpeedDiagnostic
             result.Recommendations.Add("Füge Quell- und Zielordner zu den Antivirus-Ausnahmen hinzu");
         }
 
-        if (result.DestFreeSpaceGB < 10)
+        if (result.DestDriveType != "Unknown" && result.DestFreeSpaceGB < 10)
         {
             result.Recommendations.Add("Mehr Speicherplatz auf dem Ziellaufwerk freigeben");
         }
 
-        // Runs only when no earlier rule fired. With local paths, efficiency is 0 here, so the
-        // bandwidth and traffic advice is always given rather than the "normal" message.
+        // Runs only when no earlier rule fired. With local paths there is no network to blame,
+        // so the "normal" message is given rather than the bandwidth and traffic advice.
         if (result.Recommendations.Count == 0)
         {
-            if (result.EfficiencyPercent > 70)
+            if (!(result.SourceIsNetwork || result.DestIsNetwork) || result.EfficiencyPercent > 70)
             {
                 result.Recommendations.Add("Geschwindigkeit ist im normalen Bereich für diese Konfiguration");
             }

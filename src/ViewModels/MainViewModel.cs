@@ -499,9 +499,8 @@ namespace cynotia.FileCopy.ViewModels
         {
             get
             {
-                // Bands: 0-24, 25-49, 50-74, 75 and up. CreateCopySettings uses only the cut
-                // points 25 and 50, so levels 60 and 90 show different texts but both get
-                // intensity 2.
+                // Bands: 0-24, 25-49, 50-74, 75 and up, the same cut points that CreateCopySettings
+                // uses for RecoveryIntensity.
                 return RecoveryLevel switch
                 {
                     < 25 => "Schnellste Wiederherstellung (64 KB Blöcke)",
@@ -637,7 +636,8 @@ namespace cynotia.FileCopy.ViewModels
 
             // Initialize auto-save timer (every 30 seconds)
             _autoSaveTimer = new System.Timers.Timer(30000);
-            _autoSaveTimer.Elapsed += (s, e) => SaveAll();
+            // Saves on the UI thread, so the lists are not read while the UI changes them.
+            _autoSaveTimer.Elapsed += (s, e) => Application.Current?.Dispatcher.Invoke(SaveAll);
             _autoSaveTimer.Start();
         }
 
@@ -769,7 +769,7 @@ namespace cynotia.FileCopy.ViewModels
         /// </summary>
         public void SaveAll()
         {
-            // Settings are written before jobs. This also runs from the auto-save timer thread.
+            // Settings are written before jobs. The auto-save timer calls this on the UI thread.
             SaveSettingsFromProperties();
             JobStorage.SaveSettings(_appSettings);
             JobStorage.SaveJobs(Jobs);
@@ -1143,12 +1143,13 @@ namespace cynotia.FileCopy.ViewModels
 
                 // Damaged file handling
                 SkipDamagedFiles = SkipDamagedFiles,
-                RobustMode = RecoveryLevel > 25,
+                RobustMode = RecoveryLevel >= 25,
                 RecoveryIntensity = RecoveryLevel switch
                 {
                     < 25 => 0,
                     < 50 => 1,
-                    _ => 2
+                    < 75 => 2,
+                    _ => 3
                 },
                 RetryCount = MaxRetries,
                 VerifyWithHash = VerifyWithHash,
@@ -1214,6 +1215,9 @@ namespace cynotia.FileCopy.ViewModels
         {
             if (string.IsNullOrWhiteSpace(job.SourcePath) || string.IsNullOrWhiteSpace(job.DestinationPath))
             {
+                // Failed before the box, so a due scheduled job is not picked up again meanwhile.
+                job.Status = JobStatus.Failed;
+                job.StatusText = "Fehler";
                 MessageBox.Show(
                     "Bitte Quelle und Ziel angeben.",
                     "Eingabe erforderlich", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1225,6 +1229,8 @@ namespace cynotia.FileCopy.ViewModels
             // its reconnect try.
             if (!Directory.Exists(job.SourcePath) && (!TryReconnectNetwork(job.SourcePath) || !Directory.Exists(job.SourcePath)))
             {
+                job.Status = JobStatus.Failed;
+                job.StatusText = "Fehler";
                 MessageBox.Show(
                     "Quellpfad existiert nicht:\n" + job.SourcePath,
                     "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -1569,6 +1575,8 @@ namespace cynotia.FileCopy.ViewModels
             settings.DryRun = true;
             settings.SyncDryRun = true;
 
+            // A job that is still copying gets its copier back for Pause and Cancel afterwards.
+            var runningCopier = _copier;
             _copier = new RobustFileCopier(settings);
             _cts = new CancellationTokenSource();
             FileResults.Clear();
@@ -1619,9 +1627,9 @@ namespace cynotia.FileCopy.ViewModels
             }
             finally
             {
-                IsAnyJobRunning = false;
+                IsAnyJobRunning = Jobs.Any(j => j.Status == JobStatus.Running);
                 CurrentStatusText = "Bereit";
-                _copier = null;
+                _copier = runningCopier?.IsRunning == true ? runningCopier : null;
             }
         }
 

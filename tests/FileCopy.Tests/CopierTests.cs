@@ -125,6 +125,41 @@ public class CopierTests
     }
 
     [Fact]
+    public async Task ParallelFileCopier_VerifiesEachCopyWithHash()
+    {
+        using var dir = new TestFolder();
+        dir.Write("src/a.txt", "alpha");
+        dir.Write("src/sub/b.txt", "bravo!");
+        var settings = TestFolder.DefaultSettings();
+        settings.VerifyWithHash = true;
+        var copier = new ParallelFileCopier(settings, 2);
+        CopyStatistics? completed = null;
+        copier.Completed += s => completed = s;
+
+        await copier.CopyAsync(dir.PathOf("src"), dir.PathOf("dst"));
+
+        Assert.NotNull(completed);
+        Assert.Equal(0, completed.FailedFiles);
+        Assert.Equal(2, completed.CopiedFiles);
+    }
+
+    [Fact]
+    public async Task ParallelFileCopier_CancelReportsNoFailedFile()
+    {
+        using var dir = new TestFolder();
+        Directory.CreateDirectory(dir.PathOf("src"));
+        File.WriteAllBytes(dir.PathOf("src/big.bin"), RandomBytes(3 * 1024 * 1024));
+        var copier = new ParallelFileCopier(TestFolder.DefaultSettings(), 2);
+        var failed = new List<string>();
+        copier.ProgressChanged += (_, _, _, _) => copier.Cancel();
+        copier.FileFailed += (path, _) => failed.Add(path);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => copier.CopyAsync(dir.PathOf("src"), dir.PathOf("dst")));
+
+        Assert.Empty(failed);
+    }
+
+    [Fact]
     public async Task Cancel_EndsRunningCopy()
     {
         using var dir = new TestFolder();

@@ -56,6 +56,18 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task SpeedDiagnostic_GivesNoFalseAdviceForLocalCopy()
+    {
+        using var dir = new TestFolder();
+        dir.Write("src/large.txt", new string('x', 100_000));
+
+        var result = await SpeedDiagnostic.AnalyzeAsync(dir.PathOf("src"), dir.PathOf("dst"), 5);
+
+        Assert.Equal("Unknown", result.DestDriveType);
+        Assert.Equal("Geschwindigkeit ist im normalen Bereich für diese Konfiguration", Assert.Single(result.Recommendations));
+    }
+
+    [Fact]
     public async Task PostJobRunProgram_StartsTheProgram()
     {
         using var dir = new TestFolder();
