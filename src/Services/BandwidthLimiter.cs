@@ -13,6 +13,7 @@ public class BandwidthLimiter
     private readonly long _maxBytesPerSecond;
     private readonly Stopwatch _stopwatch;
     private long _bytesTransferred;
+    private readonly object _lock = new();
 
     public BandwidthLimiter(long maxBytesPerSecond)
     {
@@ -28,13 +29,18 @@ public class BandwidthLimiter
     {
         if (_maxBytesPerSecond <= 0) return;
 
-        _bytesTransferred += bytesTransferred;
-        var elapsedSeconds = _stopwatch.Elapsed.TotalSeconds;
+        long totalBytes;
+        double elapsedSeconds;
+        lock (_lock)
+        {
+            totalBytes = _bytesTransferred += bytesTransferred;
+            elapsedSeconds = _stopwatch.Elapsed.TotalSeconds;
+        }
 
         if (elapsedSeconds <= 0) return;
 
         // Calculate delay needed
-        var delayMs = ((double)_bytesTransferred / _maxBytesPerSecond - elapsedSeconds) * 1000;
+        var delayMs = ((double)totalBytes / _maxBytesPerSecond - elapsedSeconds) * 1000;
         if (delayMs > 10) // Only delay if significant
         {
             await Task.Delay((int)Math.Min(delayMs, 1000), ct);
@@ -45,8 +51,11 @@ public class BandwidthLimiter
         {
             // The window restarts after 5 s so an earlier slow or fast stretch does not keep
             // skewing the delay for long.
-            _stopwatch.Restart();
-            _bytesTransferred = 0;
+            lock (_lock)
+            {
+                _stopwatch.Restart();
+                _bytesTransferred = 0;
+            }
         }
     }
 }

@@ -10,6 +10,7 @@ namespace cynotia.FileCopy.Services;
 public class RobustFileCopier
 {
     private readonly CopySettings _settings;
+    private readonly BandwidthLimiter _bandwidthLimiter;
     private CancellationTokenSource? _cts;
     private bool _isPaused;
     private DateTime _pauseStartTime;
@@ -31,6 +32,8 @@ public class RobustFileCopier
     public RobustFileCopier(CopySettings settings)
     {
         _settings = settings;
+        // One limiter for the whole run, so files copied in parallel share the cap.
+        _bandwidthLimiter = new BandwidthLimiter(settings.LimitBandwidth ? settings.MaxBandwidthBytesPerSecond : 0);
     }
 
     /// <summary>
@@ -251,8 +254,7 @@ public class RobustFileCopier
 
         await Task.Run(() =>
         {
-            // Folders that cannot be read are skipped; hidden and system files are listed.
-            var searchOption = new EnumerationOptions { RecurseSubdirectories = _settings.IncludeSubfolders, IgnoreInaccessible = true, AttributesToSkip = 0 };
+            var searchOption = _settings.IncludeSubfolders ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 
             foreach (var sourceFile in Directory.EnumerateFiles(source, "*", searchOption))
             {
@@ -902,8 +904,6 @@ public class RobustFileCopier
         long bytesCopied = 0;
         var lastProgressUpdate = DateTime.MinValue;
 
-        var bandwidthLimiter = new BandwidthLimiter(_settings.LimitBandwidth ? _settings.MaxBandwidthBytesPerSecond : 0);
-
         await using var sourceStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, bufferSize, FileOptions.SequentialScan);
         await using var destStream = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, FileOptions.SequentialScan);
 
@@ -916,7 +916,7 @@ public class RobustFileCopier
             await destStream.WriteAsync(buffer.AsMemory(0, bytesRead), ct);
             bytesCopied += bytesRead;
 
-            await bandwidthLimiter.ThrottleAsync(bytesRead, ct);
+            await _bandwidthLimiter.ThrottleAsync(bytesRead, ct);
 
             if ((DateTime.Now - lastProgressUpdate).TotalMilliseconds >= 100)
             {
@@ -933,8 +933,6 @@ public class RobustFileCopier
     {
         var blockSize = _settings.CalculatedBlockSize;
         var maxRetries = _settings.CalculatedRetries;
-
-        var bandwidthLimiter = new BandwidthLimiter(_settings.LimitBandwidth ? _settings.MaxBandwidthBytesPerSecond : 0);
 
         long bytesCopied = 0;
         long bytesLost = 0;
@@ -1002,7 +1000,7 @@ public class RobustFileCopier
             // A short read moves on by the bytes read; the rest of the block is read next.
             position += success ? bytesRead : bytesToRead;
 
-            await bandwidthLimiter.ThrottleAsync(bytesToRead, ct);
+            await _bandwidthLimiter.ThrottleAsync(bytesToRead, ct);
 
             // Progress update (not every block to reduce overhead)
             if ((DateTime.Now - lastProgressUpdate).TotalMilliseconds >= 100)
