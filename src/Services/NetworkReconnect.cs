@@ -155,20 +155,20 @@ public static class NetworkReconnect
 
             // CONNECT_UPDATE_PROFILE makes the mapping persistent in the user profile. Missing
             // credentials stay null, so the current user's login is used.
-            int result2 = WNetAddConnection2(
+            int connectResult = WNetAddConnection2(
                 ref netResource,
                 password,
                 username,
                 CONNECT_UPDATE_PROFILE);
 
-            if (result2 == 0)
+            if (connectResult == 0)
             {
                 return (true, "Verbunden mit " + uncPath);
             }
             else
             {
                 // Win32Exception turns the Win32 error code into readable system text.
-                var errorMessage = new Win32Exception(result2).Message;
+                var errorMessage = new Win32Exception(connectResult).Message;
                 return (false, "Verbindung fehlgeschlagen: " + errorMessage);
             }
         }

@@ -94,7 +94,7 @@ namespace cynotia.FileCopy.ViewModels
             OnPropertyChanged(nameof(FilteredFileCount));
         }
 
-        private void SystemActionsExplorerInstall()
+        private void InstallExplorerIntegration()
         {
             if (!ExplorerIntegration.Install())
             {
@@ -368,7 +368,7 @@ namespace cynotia.FileCopy.ViewModels
             // A failed install only shows a warning. Unchecking always calls Uninstall.
             if (value)
             {
-                SystemActionsExplorerInstall();
+                InstallExplorerIntegration();
                 return;
             }
             ExplorerIntegration.Uninstall();
@@ -1490,8 +1490,8 @@ namespace cynotia.FileCopy.ViewModels
                 {
                     // The action runs only once no job is running, and its success comes from the
                     // job that finished last, not from all jobs.
-                    var allSuccess = job.Status == JobStatus.Completed;
-                    await ExecutePostJobActionAsync(allSuccess);
+                    var lastJobSuccess = job.Status == JobStatus.Completed;
+                    await ExecutePostJobActionAsync(lastJobSuccess);
                 }
             }
         }
@@ -1998,17 +1998,17 @@ namespace cynotia.FileCopy.ViewModels
 
             try
             {
-                double complexity = 0;
+                double currentSpeedMBps = 0;
                 if (TransferRateText.Contains("MB/s"))
                 {
-                    // Any other unit or unparsable text leaves complexity at 0.
-                    double.TryParse(TransferRateText.Replace("MB/s", "").Trim(), out complexity);
+                    // Any other unit or unparsable text leaves currentSpeedMBps at 0.
+                    double.TryParse(TransferRateText.Replace("MB/s", "").Trim(), out currentSpeedMBps);
                 }
 
                 var result = await SpeedDiagnostic.AnalyzeAsync(
                     SelectedJob.SourcePath,
                     SelectedJob.DestinationPath,
-                    complexity);
+                    currentSpeedMBps);
 
                 MessageBox.Show(result.GetSummary(), "Geschwindigkeitsdiagnose",
                     MessageBoxButton.OK, MessageBoxImage.Information);
