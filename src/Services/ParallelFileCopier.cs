@@ -161,10 +161,10 @@ public class ParallelFileCopier
                 // threads, not per file. Example: at 10 MB/s after 2 s, 20 MB are allowed; if 25
                 // MB are copied the excess gives a 500 ms delay.
                 var elapsed = (DateTime.Now - _startTime).TotalSeconds;
-                var maxBytes = _settings.MaxBandwidthMBps * 1024 * 1024 * elapsed;
+                var maxBytes = _settings.MaxBandwidthBytesPerSecond * elapsed;
                 if (_copiedBytes > maxBytes)
                 {
-                    var delay = (int)((_copiedBytes - maxBytes) / (_settings.MaxBandwidthMBps * 1024 * 1024) * 1000);
+                    var delay = (int)((_copiedBytes - maxBytes) / _settings.MaxBandwidthBytesPerSecond * 1000);
                     // Delays of 10 ms or less are skipped, and each one is capped at 500 ms, so
                     // throttling converges over several chunks.
                     if (delay > 10)

@@ -657,23 +657,23 @@ namespace cynotia.FileCopy.ViewModels
             {
                 // Brushes are replaced in Application.Resources. Only DynamicResource references
                 // pick up the new values.
-                app.Resources["ThemeBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 30, 30));
-                app.Resources["ThemeBackgroundAlt"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(37, 37, 38));
-                app.Resources["ThemeForeground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 204, 204));
-                app.Resources["ThemeForegroundMuted"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(128, 128, 128));
-                app.Resources["ThemeBorder"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(60, 60, 60));
-                app.Resources["ThemeCardBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 45, 45));
-                app.Resources["ThemeInputBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(60, 60, 60));
+                app.Resources["ThemeBackground"] = new SolidColorBrush(Color.FromRgb(30, 30, 30));
+                app.Resources["ThemeBackgroundAlt"] = new SolidColorBrush(Color.FromRgb(37, 37, 38));
+                app.Resources["ThemeForeground"] = new SolidColorBrush(Color.FromRgb(204, 204, 204));
+                app.Resources["ThemeForegroundMuted"] = new SolidColorBrush(Color.FromRgb(128, 128, 128));
+                app.Resources["ThemeBorder"] = new SolidColorBrush(Color.FromRgb(60, 60, 60));
+                app.Resources["ThemeCardBackground"] = new SolidColorBrush(Color.FromRgb(45, 45, 45));
+                app.Resources["ThemeInputBackground"] = new SolidColorBrush(Color.FromRgb(60, 60, 60));
             }
             else
             {
-                app.Resources["ThemeBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
-                app.Resources["ThemeBackgroundAlt"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(245, 245, 245));
-                app.Resources["ThemeForeground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(51, 51, 51));
-                app.Resources["ThemeForegroundMuted"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(102, 102, 102));
-                app.Resources["ThemeBorder"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224, 224, 224));
-                app.Resources["ThemeCardBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
-                app.Resources["ThemeInputBackground"] = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
+                app.Resources["ThemeBackground"] = new SolidColorBrush(Colors.White);
+                app.Resources["ThemeBackgroundAlt"] = new SolidColorBrush(Color.FromRgb(245, 245, 245));
+                app.Resources["ThemeForeground"] = new SolidColorBrush(Color.FromRgb(51, 51, 51));
+                app.Resources["ThemeForegroundMuted"] = new SolidColorBrush(Color.FromRgb(102, 102, 102));
+                app.Resources["ThemeBorder"] = new SolidColorBrush(Color.FromRgb(224, 224, 224));
+                app.Resources["ThemeCardBackground"] = new SolidColorBrush(Colors.White);
+                app.Resources["ThemeInputBackground"] = new SolidColorBrush(Colors.White);
             }
         }
 
@@ -1056,7 +1056,7 @@ namespace cynotia.FileCopy.ViewModels
             if (dialog.ShowDialog() == true)
             {
                 SelectedJob.SourcePath = dialog.FolderName;
-                CheckPathsAsync();
+                _ = CheckPathsAsync();
             }
         }
 
@@ -1075,7 +1075,7 @@ namespace cynotia.FileCopy.ViewModels
             if (dialog.ShowDialog() == true)
             {
                 SelectedJob.DestinationPath = dialog.FolderName;
-                CheckPathsAsync();
+                _ = CheckPathsAsync();
             }
         }
 
@@ -1133,7 +1133,7 @@ namespace cynotia.FileCopy.ViewModels
         {
             // Values are copied at the moment a run starts. Later edits in the UI do not reach a
             // copier that is already running.
-            var settings = new CopySettings
+            return new CopySettings
             {
                 IncludeSubfolders = IncludeSubfolders,
                 CopyAttributes = PreserveAttributes,
@@ -1188,15 +1188,12 @@ namespace cynotia.FileCopy.ViewModels
                 EmailRecipient = EmailTo,
                 MinimizeToTray = MinimizeToTray,
 
-                // New settings
                 UseIncludeFilter = UseIncludeFilter,
                 IncludePatterns = GetIncludePatterns(),
                 ParallelFileCount = ParallelFileCount,
                 UseDeltaSync = UseDeltaSync,
                 DeltaSyncBlockSizeKB = DeltaSyncBlockSizeKB
             };
-
-            return settings;
         }
 
         private List<string> GetIncludePatterns()
@@ -1273,7 +1270,7 @@ namespace cynotia.FileCopy.ViewModels
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _progressPopup = new Views.ProgressPopup();
+                    _progressPopup = new ProgressPopup();
                     _progressPopup.Show();
                 });
             }
@@ -1690,7 +1687,7 @@ namespace cynotia.FileCopy.ViewModels
                 try
                 {
                     // Jobs go through JobData, so the export holds only what JobData carries.
-                    var json = System.Text.Json.JsonSerializer.Serialize(Jobs.Select(j => JobData.FromCopyJob(j)).ToList(), new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                    var json = JsonSerializer.Serialize(Jobs.Select(j => JobData.FromCopyJob(j)).ToList(), new JsonSerializerOptions { WriteIndented = true });
                     File.WriteAllText(dialog.FileName, json);
                     MessageBox.Show("Jobs wurden exportiert.",
                         "Export erfolgreich", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1723,7 +1720,7 @@ namespace cynotia.FileCopy.ViewModels
                     // A file containing JSON null deserializes to null, and then nothing happens.
                     // Imported jobs are appended without checking names, so a name can occur
                     // twice.
-                    var jobs = System.Text.Json.JsonSerializer.Deserialize<List<JobData>>(json);
+                    var jobs = JsonSerializer.Deserialize<List<JobData>>(json);
 
                     if (jobs != null)
                     {
