@@ -78,7 +78,7 @@ public class ServiceTests
         SystemActions.ExecutePostJobAction(PostJobAction.RunProgram, "", "");
         SystemActions.ExecutePostJobAction(PostJobAction.RunProgram, script, $"fertig \"{marker}\"");
 
-        for (var i = 0; i < 100 && !File.Exists(marker); i++) await Task.Delay(50);
+        for (var i = 0; i < 100 && !(File.Exists(marker) && new FileInfo(marker).Length > 0); i++) await Task.Delay(50);
         Assert.Equal("fertig", File.ReadAllText(marker).Trim());
     }
 
