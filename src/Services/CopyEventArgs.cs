@@ -3,7 +3,7 @@ using cynotia.FileCopy.Models;
 namespace cynotia.FileCopy.Services;
 
 /// <summary>
-/// 파일 복사 진행 이벤트 인수
+/// Ereignisargumente für den Fortschritt beim Kopieren einer Datei
 /// </summary>
 public class FileProgressEventArgs : EventArgs
 {
@@ -20,7 +20,7 @@ public class FileProgressEventArgs : EventArgs
 }
 
 /// <summary>
-/// 파일 복사 완료 이벤트 인수
+/// Ereignisargumente für eine fertig kopierte Datei
 /// </summary>
 public class FileResultEventArgs : EventArgs
 {
@@ -33,7 +33,7 @@ public class FileResultEventArgs : EventArgs
 }
 
 /// <summary>
-/// 로그 이벤트 인수
+/// Ereignisargumente für eine Log-Meldung
 /// </summary>
 public class LogEventArgs : EventArgs
 {
